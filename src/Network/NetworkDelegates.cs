@@ -9,6 +9,8 @@ namespace DraleTor.Network
     /// </summary>
     public delegate void FrameReceivedHandler(Image frameImage, int frameSizeBytes, long latencyMs);
 
+    public delegate void InputEventGeneratedHandler(string packet);
+
     public delegate void MessageReceivedHandler(string jsonMessage);
 
     public delegate void TelemetryUpdatedHandler(int fps, long rttMs, double bitrateMbps);

@@ -164,6 +164,8 @@ namespace DraleTor.Views
                 SizeMode = PictureBoxSizeMode.Zoom
             };
             this.Controls.Add(picViewport);
+            // Docked after the top bar, so it fills the space below the bar instead of lying under it.
+            picViewport.BringToFront();
 
             // Initialize Input hook
             inputHook = new InputHook(picViewport);
