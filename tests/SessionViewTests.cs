@@ -56,7 +56,7 @@ namespace DraleTor.Tests
             return (T)typeof(SessionView).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
         }
 
-        private static void Raise(Control control, string method, EventArgs e)
+        private static void Raise(Control control, string method, object e)
         {
             typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
         }
@@ -105,6 +105,12 @@ namespace DraleTor.Tests
             Assert.Equal("CAD", RelayData("data"));
             Dismissing(() => Field<ContextMenuStrip>("menuTools").Items[2].PerformClick());
             Assert.Equal("dns", RelayData("tool"));
+            // Space then Enter, down and up, each on the message loop's path to the focused button.
+            var cad = Field<Button>("btnCad");
+            cad.Focus();
+            Dismissing(() => new[] { 32, 32, 13, 13 }.Select((key, i) => Message.Create(cad.Handle, 0x100 + i % 2, (IntPtr)key, IntPtr.Zero)).ToList()
+                .ForEach(m => { if (!cad.PreProcessMessage(ref m)) { Raise(cad, "WndProc", m); } }));
+            Assert.Equal("KeyDown|32 KeyUp|32 KeyDown|13 KeyUp|13", string.Join(" ", Enumerable.Range(0, 4).Select(i => RelayData("data"))));
 
             view.Close();
             Assert.Equal("disconnect", RelayData("type"));

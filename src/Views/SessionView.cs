@@ -281,6 +281,8 @@ namespace DraleTor.Views
                  else if (inputHook != null)
                  {
                       inputHook.SendKey(e.KeyCode, true);
+                      // Handled, so a focused top-bar control does not act on it too.
+                      e.Handled = true;
                  }
             };
 
@@ -289,6 +291,7 @@ namespace DraleTor.Views
                  if (inputHook != null && e.KeyCode != Keys.F11)
                  {
                       inputHook.SendKey(e.KeyCode, false);
+                      e.Handled = true;
                  }
             };
         }
@@ -363,6 +366,14 @@ namespace DraleTor.Views
                 Font = new Font("Segoe UI", 8, FontStyle.Bold),
                 Cursor = Cursors.Hand
             };
+        }
+
+        /// <summary>
+        /// Enter is left to KeyDown, which forwards it, and clicks no focused button.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            return keyData != Keys.Enter && base.ProcessDialogKey(keyData);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
