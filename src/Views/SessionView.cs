@@ -369,7 +369,7 @@ namespace DraleTor.Views
         }
 
         /// <summary>
-        /// Enter is left to KeyDown, which forwards it, and clicks no focused button.
+        /// Enter is no dialog key here: it clicks no focused button, and KeyDown forwards it.
         /// </summary>
         protected override bool ProcessDialogKey(Keys keyData)
         {
