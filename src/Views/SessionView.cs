@@ -197,9 +197,9 @@ namespace DraleTor.Views
                 {
                      // The new frame is assigned first and the old one disposed after, so the
                      // PictureBox never holds a disposed image.
-                     var bg = picViewport.Image;
+                     var oldFrame = picViewport.Image;
                      picViewport.Image = frameImg;
-                     bg?.Dispose();
+                     oldFrame?.Dispose();
                 }));
 
                 // Update diagnostics telemetry
@@ -245,9 +245,9 @@ namespace DraleTor.Views
                       {
                           picViewport.BeginInvoke(new Action(() =>
                           {
-                               var bg = picViewport.Image;
+                               var oldFrame = picViewport.Image;
                                picViewport.Image = img;
-                               bg?.Dispose();
+                               oldFrame?.Dispose();
                           }));
                       }
                       catch { }
