@@ -64,7 +64,7 @@ namespace DraleTor.Views
             // control, so keys are forwarded even when a top-bar control has focus.
             this.KeyPreview = true;
 
-            // 1. Top bar panel
+            // Top bar panel
             pnlTopBar = new Panel
             {
                 Dock = DockStyle.Top,
@@ -156,7 +156,7 @@ namespace DraleTor.Views
 
             this.Controls.Add(pnlTopBar);
 
-            // 2. Main Viewport canvas
+            // Main Viewport canvas
             picViewport = new PictureBox
             {
                 Dock = DockStyle.Fill,
