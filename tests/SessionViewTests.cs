@@ -108,7 +108,7 @@ namespace DraleTor.Tests
             // Space then Enter, down and up, each on the message loop's path to the focused button.
             var cad = Field<Button>("btnCad");
             cad.Focus();
-            Dismissing(() => new[] { 32, 32, 13, 13 }.Select((key, i) => Message.Create(cad.Handle, 0x100 + i % 2, (IntPtr)key, IntPtr.Zero)).ToList()
+            Dismissing(() => new[] { Keys.Space, Keys.Space, Keys.Enter, Keys.Enter }.Select((key, i) => Message.Create(cad.Handle, 0x100 + i % 2, (IntPtr)(int)key, IntPtr.Zero)).ToList()
                 .ForEach(m => { if (!cad.PreProcessMessage(ref m)) { Raise(cad, "WndProc", m); } }));
             Assert.Equal("KeyDown|32 KeyUp|32 KeyDown|13 KeyUp|13", string.Join(" ", Enumerable.Range(0, 4).Select(i => RelayData("data"))));
 
